@@ -1,0 +1,43 @@
+using System;
+using System.Xml;
+
+namespace Bob;
+
+public class PackageReference
+{
+    public PackageReference(XmlNode node)
+    {
+        Node = node;
+        var a = node.Attributes;
+        Name = a["Include"].Value;
+        _Version = a["Version"].Value;
+        AutoUpdate = a["AutoUpdate"]?.Value is not null;
+    }
+
+    public string Name;
+
+    /// <summary>
+    /// true if we should auto update this package
+    /// </summary>
+    public bool AutoUpdate;
+
+    private string _Version;
+
+    public string Version
+    {
+        get => _Version;
+        set
+        {
+            _Version = value;
+            Node.Attributes["Version"].Value = value;
+        }
+    }
+
+    public XmlNode Node;
+    public PackageInfo Package;
+
+    public override string ToString()
+    {
+        return Name + " " + Version + (AutoUpdate ? " auto" : null);
+    }
+}
