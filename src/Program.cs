@@ -10,6 +10,7 @@ using System.Reflection;
 
 using Repository = LibGit2Sharp.Repository;
 using Tag = LibGit2Sharp.Tag;
+using Version = System.Version;
 
 namespace Bob
 {
@@ -401,7 +402,7 @@ namespace Bob
                 foreach (var runTimeID in project.RuntimeIdentifiers)
                 {
                     string runtimeReleaseDir = runTimeID is not null ? Path.Combine(releaseDir, runTimeID) : releaseDir;
-                    success &= project.Build(dir, user, runtimeReleaseDir, version, zip: null, runtimeToBuild: runTimeID, outputDir: null, logFile: logFile);
+                    success &= project.Build(dir, user, runtimeReleaseDir, version, runtimeIdentifier: runTimeID, logFile: logFile);
                 }
             return success;
         }
@@ -440,7 +441,7 @@ namespace Bob
                     BranchName = branch,
                     Checkout = true,
                     OnCheckoutProgress = (path, steps, totalSteps) => { if (Verbose) Debug.WriteLine($"checkout {Path.Combine(checkoutPath, path)} {steps}/{totalSteps}"); },
-                    CredentialsProvider = GetDefaultCredentialsProvider()
+                    FetchOptions = { CredentialsProvider = GetDefaultCredentialsProvider() }
                 });
             }
             else
