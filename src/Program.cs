@@ -245,7 +245,8 @@ namespace Bob
                 UpdateRepoProjectRefs(repo, repoProjects);
 
                 var outdatedPackageProjects = repoProjects.Where(NeedsPackageBuild).ToArray();
-                CheckAndBuildRepoProjects(repo, outdatedPackageProjects);
+                if (outdatedPackageProjects.Any())
+                    CheckAndBuildRepoProjects(repo, outdatedPackageProjects);
             }
 
             var remainingApps = projects.Where(p => !p.BuildsNugetPackage && p.Repository.IsTagged && !p.Repository.Checked).ToArray();

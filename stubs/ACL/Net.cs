@@ -1,4 +1,5 @@
 // Stand-in for the maker's ACL library (ACL.Net): a small listener that hands each HTTP request to a callback, on .NET's HttpListener.
+using System.Diagnostics;
 using System.Net;
 using ACL.UI.Web;
 
@@ -34,8 +35,15 @@ public class ProtocolSocket
             while (true)
             {
                 var context = Listener.GetContext();
-                using var response = context.Response;
-                callback(new HttpRequest(context.Request))?.Send(response);
+                try
+                {
+                    using var response = context.Response;
+                    callback(new HttpRequest(context.Request))?.Send(response);
+                }
+                catch (Exception ex)
+                {
+                    Debug.WriteLine($"request error: {ex.Message}");
+                }
             }
         }) { IsBackground = true }.Start();
     }
