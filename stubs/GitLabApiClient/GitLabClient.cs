@@ -1,5 +1,4 @@
 // Stand-in for the GitLabApiClient package (not served by NuGet): a client of GitLab's REST API v4 with only the calls bob makes.
-using System.Net.Http.Headers;
 using System.Text;
 using GitLabApiClient.Models.Commits.Requests;
 using GitLabApiClient.Models.Commits.Responses;
@@ -43,33 +42,31 @@ public class GitLabHttpFacade
         Client.DefaultRequestHeaders.Add("PRIVATE-TOKEN", token);
     }
 
-    async Task<string> Send(HttpMethod method, string url, object body = null, HttpResponseMessage[] response = null)
+    async Task<HttpResponseMessage> Send(HttpMethod method, string url, object body = null)
     {
         var request = new HttpRequestMessage(method, url);
         if (body != null)
             request.Content = new StringContent(JsonConvert.SerializeObject(body, Settings), Encoding.UTF8, "application/json");
-        var result = await Client.SendAsync(request);
-        result.EnsureSuccessStatusCode();
-        if (response != null) response[0] = result;
-        return await result.Content.ReadAsStringAsync();
+        return (await Client.SendAsync(request)).EnsureSuccessStatusCode();
     }
 
-    public async Task<T> Get<T>(string url) => JsonConvert.DeserializeObject<T>(await Send(HttpMethod.Get, url), Settings);
+    static async Task<T> Read<T>(HttpResponseMessage response) => JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync(), Settings);
+
+    public async Task<T> Get<T>(string url) => await Read<T>(await Send(HttpMethod.Get, url));
 
     public async Task<IList<T>> GetPagedList<T>(string url)
     {
         var list = new List<T>();
         for (string page = "1"; !string.IsNullOrEmpty(page);)
         {
-            var response = new HttpResponseMessage[1];
-            var text = await Send(HttpMethod.Get, url + (url.Contains('?') ? "&" : "?") + $"per_page=100&page={page}", response: response);
-            list.AddRange(JsonConvert.DeserializeObject<List<T>>(text, Settings));
-            page = response[0].Headers.TryGetValues("X-Next-Page", out var next) ? next.FirstOrDefault() : null;
+            var response = await Send(HttpMethod.Get, url + (url.Contains('?') ? "&" : "?") + $"per_page=100&page={page}");
+            list.AddRange(await Read<List<T>>(response));
+            page = response.Headers.TryGetValues("X-Next-Page", out var next) ? next.FirstOrDefault() : null;
         }
         return list;
     }
 
-    public async Task<T> Post<T>(string url, object body) => JsonConvert.DeserializeObject<T>(await Send(HttpMethod.Post, url, body), Settings);
+    public async Task<T> Post<T>(string url, object body) => await Read<T>(await Send(HttpMethod.Post, url, body));
 
     public Task Delete(string url) => Send(HttpMethod.Delete, url);
 }
