@@ -34,6 +34,8 @@ def lines(data):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keeps the connection that clients reuse
+
     def reply(self, status, body=None, headers={}):
         data = b"" if body is None else json.dumps(body).encode()
         self.send_response(status)
@@ -50,6 +52,7 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(200, items[(page - 1) * per_page:page * per_page], {"X-Page": str(page), "X-Next-Page": str(page + 1) if more else ""})
 
     def handle_api(self, method):
+        body = self.rfile.read(int(self.headers.get("Content-Length", "0")))
         if self.headers.get("PRIVATE-TOKEN") != args.token:
             return self.reply(401, {"message": "401 Unauthorized"})
         url = urlsplit(self.path)
@@ -71,7 +74,7 @@ class Handler(BaseHTTPRequestHandler):
                 if method == "GET":
                     return self.page(project_hooks, query)
                 if method == "POST":
-                    hook = json.loads(self.rfile.read(int(self.headers.get("Content-Length", "0"))) or "{}")
+                    hook = json.loads(body or "{}")
                     hook["id"] = next(hook_ids)
                     project_hooks.append(hook)
                     return self.reply(201, hook)
