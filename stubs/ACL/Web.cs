@@ -37,13 +37,8 @@ public class HttpResponse : IProtocolResponse
 
 public class HttpHandlerArgs
 {
-    public readonly object Owner;
     public readonly HttpRequest Request;
     public IProtocolResponse Response;
 
-    public HttpHandlerArgs(object owner, HttpRequest request)
-    {
-        Owner = owner;
-        Request = request;
-    }
+    public HttpHandlerArgs(object owner, HttpRequest request) => Request = request;
 }
