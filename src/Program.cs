@@ -81,7 +81,7 @@ namespace Bob
                 if (projects.Length == 0)
                 {
                     string dir = args.Where(a => !a.Contains('=')).FirstOrDefault(Directory.Exists) ?? ".";
-                    projects = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Where(ProjectInfo.IsProjectFile).ToArray();
+                    projects = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Where(ProjectInfo.IsProjectFile).Select(Path.GetFullPath).ToArray();
                 }
                 if (projects.Length == 0)
                 {

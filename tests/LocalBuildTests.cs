@@ -18,7 +18,7 @@ public class LocalBuildTests
         var release = Directory.CreateDirectory(Path.Combine(work, "release")).FullName;
         File.WriteAllText(Path.Combine(release, "stale.txt"), "");
 
-        var output = box.Bob(work).WaitForExit();
+        var output = box.Bob(Path.GetRelativePath(box.Dir, work)).WaitForExit();
 
         Assert.True(File.Exists(Path.Combine(release, "App.dll")), output);
         Assert.False(File.Exists(Path.Combine(release, "stale.txt")));

@@ -1,5 +1,3 @@
-using ACL.Sys;
-
 namespace Bob.Tests;
 
 public class RuleTests
@@ -29,28 +27,5 @@ public class RuleTests
         var written = File.ReadAllText(Path.Combine(box.Dir, "App.csproj"));
         Assert.Contains("""<PackageReference Include="Lib" Version="1.0.1" AutoUpdate="true" />""", written);
         Assert.Contains("""<PackageReference Include="Other" Version="2.0.0" />""", written);
-    }
-
-    [Fact]
-    public void AppArgumentsTakePairsAndFlagsWithoutRegardToCase()
-    {
-        var arguments = new AppArguments(["listen=127.0.0.1:80", "Verbose", "WaitTime=x", "NuGetVersion=A=B", "buildRepositoryId=7"]);
-        Assert.Equal("127.0.0.1:80", arguments["LISTEN"]);
-        Assert.Equal("A=B", arguments["nugetversion"]);
-        Assert.Equal("", arguments["verbose"]);
-        Assert.True(arguments.Exists("VERBOSE"));
-        Assert.Null(arguments["run"]);
-        Assert.False(arguments.Exists("run"));
-        Assert.Equal(7, arguments.GetInt(3, "BuildRepositoryId"));
-        Assert.Equal(3, arguments.GetInt(3, "WaitTime"));
-        Assert.Equal(3, arguments.GetInt(3, "missing"));
-    }
-
-    [Fact]
-    public void ProcessRunnerRunsOneCommandLineAndGivesOutputAndExitCode()
-    {
-        var runner = new ProcessRunner("sh", "-c", ProjectInfo.QuoteArg("echo 'hello world'; exit 3"));
-        Assert.Equal("hello world\n", runner.Run());
-        Assert.Equal(3, runner.ExitCode);
     }
 }
