@@ -585,7 +585,7 @@ namespace Bob
 
         private static void ResetRepository(Repository repo) => repo.Reset(ResetMode.Hard);
 
-        private static Tag GetLatestTag(Repository localRepository) => localRepository.Tags.OrderByDescending(VersionFromTag).FirstOrDefault();
+        private static Tag GetLatestTag(Repository localRepository) => localRepository.Tags.Where(t => NuGetVersion.TryParse(t.FriendlyName, out _)).OrderByDescending(VersionFromTag).FirstOrDefault();
 
         private static NuGetVersion VersionFromTag(Tag item) => new NuGetVersion(item.FriendlyName);
 
@@ -642,7 +642,7 @@ namespace Bob
         private static UsernamePasswordCredentials GetDefaultCredential()
         {
             var cred = Credentials.Instance;
-            if (cred.GitLabPassword is not null)
+            if (cred.GitLabPassword is not null || cred.GitLabToken is not null)
                 return new UsernamePasswordCredentials
                 {
                     Username = cred.GitLabUser,

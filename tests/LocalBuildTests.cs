@@ -15,6 +15,7 @@ public class LocalBuildTests
             ("App/Program.cs", "System.Console.WriteLine(1);"));
         box.Git(work, "tag", "1.10.0");
         box.Git(work, "tag", "1.2.0");
+        box.Git(work, "tag", "stable");
         var release = Directory.CreateDirectory(Path.Combine(work, "release")).FullName;
         File.WriteAllText(Path.Combine(release, "stale.txt"), "");
 

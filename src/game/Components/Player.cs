@@ -906,7 +906,8 @@ namespace GGJ_Game
                         }
 
                         // collectable has been collected => remove it!
-                        level.Collectables.Remove(collectable);
+                        if (collectable.typeName != "stuff/exit" || hasReachedExit)
+                            level.Collectables.Remove(collectable);
 
                         // play sound !!
 
