@@ -49,7 +49,7 @@ namespace Bob
                 Debug.WriteLine("debugger attached");
             }
             var informationalVersionAttribute = Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
-            string assemblyVersion = informationalVersionAttribute?.InformationalVersion.ToString();
+            string assemblyVersion = informationalVersionAttribute?.InformationalVersion;
 
 
             Debug.WriteLine($"bob v{assemblyVersion}");
@@ -101,8 +101,7 @@ namespace Bob
                 Debug.WriteLine($"starting webhook on {listen}");
                 new WebServer(HandleRequest).Listen(listen);
 
-                int waitTime = 3600;
-                waitTime = arguments.GetInt(waitTime, "WaitTime");
+                int waitTime = arguments.GetInt(3600, "WaitTime");
 
                 LocalRepositoryPath = Tools.GetAppRelativePath(arguments["LocalRepositoryPath"] ?? Path.Combine("..", "temp"), true);
                 ReleasePath = Tools.GetAppRelativePath(arguments["ReleasePath"] ?? Path.Combine("..", "release"), true);
@@ -144,7 +143,7 @@ namespace Bob
                         }
                     }
                 }
-                else if (args.FirstOrDefault(path => ProjectInfo.IsProjectFile(path) && File.Exists(path))?.ToString() is null)
+                else if (args.FirstOrDefault(path => ProjectInfo.IsProjectFile(path) && File.Exists(path)) is null)
                 {
                     Console.WriteLine("bob the builder greets you :)");
                 }
@@ -657,14 +656,12 @@ namespace Bob
             };
         }
         
-        #pragma warning disable RCS1175 // Unused 'this' parameter.
-        private static string IncreaseVersion( string path)
+        private static string IncreaseVersion(string path)
         {
             using var localRepository = new Repository(path);
             var latestTag = GetLatestTag(localRepository);
             var v = new Version(latestTag.FriendlyName);
-            var newVersion = $"{v.Major}.{v.Minor}.{v.Build + 1}";
-            return newVersion;
+            return $"{v.Major}.{v.Minor}.{v.Build + 1}";
         }
 
         private static void CreateAndPushTag(string path, string tag)
