@@ -209,7 +209,7 @@ public class ProjectInfo
         try
         {
             var processRunner = new ProcessRunner(program, args);
-            var output = processRunner.Run();
+            processRunner.Run();
             var status = $"exit code {processRunner.ExitCode} for {info}";
             System.Diagnostics.Debug.WriteLine(status);
             result = processRunner.ExitCode == 0;

@@ -106,14 +106,13 @@ class RepositoryServer
     static GitLabClient GetClient()
     {
         var credentials = Credentials.Instance;
-        var client = new GitLabClient(credentials.GitLabUrl, credentials.GitLabToken);
-        return client;
+        return new GitLabClient(credentials.GitLabUrl, credentials.GitLabToken);
     }
 
     private static void EnsureHookOnRepository(GitLabClient client, Project repository)
     {
         var rid = repository.Id;
-        var rt = repository.Id + " " + repository.PathWithNamespace + " " + repository.NameWithNamespace;
+        var repositoryLabel = repository.Id + " " + repository.PathWithNamespace + " " + repository.NameWithNamespace;
         var url = Credentials.Instance.WebHookURL;
         var active = Credentials.Instance.WebHookActive;
         if (url != null)
@@ -124,14 +123,14 @@ class RepositoryServer
 
             if (hooks.Count() > 0)
             {
-                Debug.WriteLine($"current hooks for {rt} [{hooks.Count()}]");
+                Debug.WriteLine($"current hooks for {repositoryLabel} [{hooks.Count()}]");
                 foreach (var i in hooks) Debug.WriteLine(i.Url);
 
             }
 
             if (active)
             {
-                Debug.WriteLine("create webhook for " + rt);
+                Debug.WriteLine("create webhook for " + repositoryLabel);
                 client.Webhooks.CreateAsync(rid, new CreateWebhookRequest(url)
                 {
                     PushEvents = true,
@@ -140,7 +139,7 @@ class RepositoryServer
             }
             else
             {
-                Debug.WriteLine($"delete webhook {hook.Id} for {rt}");
+                Debug.WriteLine($"delete webhook {hook.Id} for {repositoryLabel}");
                 client.Webhooks.DeleteAsync(rid, hook.Id).GetAwaiter().GetResult();
             }
         }

@@ -24,16 +24,14 @@ namespace Bob
             {
                 config ??= Activator.CreateInstance<T>();
 
-                var serialzed = JsonConvert.SerializeObject(config);
-                File.WriteAllText(credFilePath, serialzed);
+                File.WriteAllText(credFilePath, JsonConvert.SerializeObject(config));
                 Trace.WriteLine("created config file " + credFilePath);
                 throw new Exception("config file " + credFilePath + " needs to be adjusted");
             }
 
             Trace.WriteLine("load credential file " + credFilePath);
             var content = File.ReadAllText(credFilePath);
-            config = JsonConvert.DeserializeObject<T>(content);
-            return config;
+            return JsonConvert.DeserializeObject<T>(content);
         }
     }
 }

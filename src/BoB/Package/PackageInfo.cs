@@ -24,7 +24,7 @@ public class PackageInfo
     public ProjectInfo Project;
     public string Name;
     public string Version;
-    public bool IsCurrent => Version == (Project?.Repository?.TagOfLatestCommit);
+    public bool IsCurrent => Version == Project?.Repository?.TagOfLatestCommit;
 
     public override string ToString()
     {
@@ -39,8 +39,7 @@ public class PackageInfo
 
         var filter = new SearchFilter(includePrerelease: true);
         var resource = await repository.GetResourceAsync<PackageSearchResource>();
-        var results = await resource.SearchAsync(searchTerm: null, filter, skip: 0, take: int.MaxValue, logger, cancellationToken);
-        return results;
+        return await resource.SearchAsync(searchTerm: null, filter, skip: 0, take: int.MaxValue, logger, cancellationToken);
     }
 
     /// <summary>
@@ -77,8 +76,7 @@ public class PackageInfo
         {
             throw new Exception("no nuget.config for " + projectDir + " found");
         }
-        var nugetRepo = Repository.Factory.GetCoreV3(nugetSource);
-        return nugetRepo;
+        return Repository.Factory.GetCoreV3(nugetSource);
     }
 
     public static void Push(SourceRepository nugetRepo, string nupkgPath, bool checkVersion) => PushAsync(nugetRepo, nupkgPath, checkVersion).GetAwaiter().GetResult();

@@ -8,10 +8,10 @@ public class PackageReference
     public PackageReference(XmlNode node)
     {
         Node = node;
-        var a = node.Attributes;
-        Name = a["Include"].Value;
-        _Version = a["Version"].Value;
-        AutoUpdate = a["AutoUpdate"]?.Value is not null;
+        var attributes = node.Attributes;
+        Name = attributes["Include"].Value;
+        _Version = attributes["Version"].Value;
+        AutoUpdate = attributes["AutoUpdate"]?.Value is not null;
     }
 
     public string Name;
