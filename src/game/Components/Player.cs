@@ -797,10 +797,10 @@ namespace GGJ_Game
 
             // get collision box tile boundries
             // offset between tile and collission box:
-            int left = (int)Math.Floor((double)(collisionBox.Left / level.tileSize.X));
-            int right = (int)Math.Ceiling((double)(((float)collisionBox.Right / level.tileSize.X))) - 1;
-            int top = (int)Math.Floor((double)(collisionBox.Top / level.tileSize.Y));
-            int bottom = (int)Math.Ceiling((double)(((float)collisionBox.Bottom / level.tileSize.Y))) - 1;
+            int left = (int)Math.Floor(collisionBox.Left / level.tileSize.X);
+            int right = (int)Math.Ceiling(collisionBox.Right / level.tileSize.X) - 1;
+            int top = (int)Math.Floor(collisionBox.Top / level.tileSize.Y);
+            int bottom = (int)Math.Ceiling(collisionBox.Bottom / level.tileSize.Y) - 1;
 
             isOnGround = false;
 
@@ -835,7 +835,7 @@ namespace GGJ_Game
                                     }
                                 }
 
-                                if ((int)collision == 0 || isOnGround)
+                                if (collision == TileBlocking.Blocking_Full || isOnGround)
                                 {
                                     // Resolve the collision along the Y axis.
                                     Position = new Vector2(position.X, position.Y + depth.Y);
@@ -849,7 +849,7 @@ namespace GGJ_Game
                                     collisionBox = CollisionBox;
                                 }
                             }
-                            else if ((int)collision == 0 || collision == TileBlocking.Blocking_Box) // Ignore platforms
+                            else if (collision == TileBlocking.Blocking_Full || collision == TileBlocking.Blocking_Box) // Ignore platforms
                             {
                                 // Resolve the collision along the X axis.
                                 Position = new Vector2(position.X + depth.X, position.Y);
@@ -990,10 +990,10 @@ namespace GGJ_Game
             Rectangle attackBounding = calcAttackRectangle();
             
             // get tiles in attacks bounding box
-            int left = (int)Math.Floor((double)(attackBounding.Left / level.tileSize.X));
-            int right = (int)Math.Ceiling((double)(((float)attackBounding.Right / level.tileSize.X))) - 1;
-            int top = (int)Math.Floor((double)(attackBounding.Top / level.tileSize.Y));
-            int bottom = (int)Math.Ceiling((double)(((float)attackBounding.Bottom / level.tileSize.Y))) - 1;
+            int left = (int)Math.Floor(attackBounding.Left / level.tileSize.X);
+            int right = (int)Math.Ceiling(attackBounding.Right / level.tileSize.X) - 1;
+            int top = (int)Math.Floor(attackBounding.Top / level.tileSize.Y);
+            int bottom = (int)Math.Ceiling(attackBounding.Bottom / level.tileSize.Y) - 1;
 
             // loop through tiles
             for (int x = left; x <= right; ++x)
